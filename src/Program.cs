@@ -133,12 +133,19 @@ namespace RalteVio.Launcher
                     return 3;
                 }
             }
-            switch (r.Outcome)
+            return ExitCodeOf(r.Outcome);
+        }
+
+        /// <summary>Код выхода для итога обновления; окно возвращает те же коды.</summary>
+        public static int ExitCodeOf(Outcome outcome)
+        {
+            switch (outcome)
             {
                 case Outcome.UpToDate:
                 case Outcome.Updated: return 0;
                 case Outcome.OfflinePlayable:
                 case Outcome.FailedPlayable: return 2;
+                case Outcome.RestartLauncher: return 4;
                 case Outcome.Canceled: return 5;
                 default: return 3;
             }

@@ -46,4 +46,30 @@ namespace RalteVio.Launcher
         public int WaitGameSeconds = 90;
         public int DownloadAttempts = 3;
     }
+
+    /// <summary>Чем закончился запуск обновления.</summary>
+    public enum Outcome
+    {
+        UpToDate,
+        Updated,
+        OfflinePlayable,
+        FailedPlayable,
+        Canceled,
+        RestartLauncher,
+        Blocked
+    }
+
+    /// <summary>
+    /// То, что Updater показывает человеку. Вызывается из рабочего потока.
+    /// </summary>
+    public interface IUpdateUi
+    {
+        void Status(string text);
+        void Detail(string text);
+        /// <summary>0..1; отрицательное значение — конец неизвестен.</summary>
+        void Progress(double fraction);
+        /// <summary>true — файлы игры сейчас заменяются, прерывать нельзя.</summary>
+        void Busy(bool critical);
+        void Transfer(long done, long total, double bytesPerSecond, double secondsLeft);
+    }
 }

@@ -219,7 +219,7 @@ namespace RalteVio.Launcher
                                  + "\nПроверьте интернет и нажмите «Повторить».";
                 return result;
             }
-            result.Outcome = offline ? Outcome.OfflineStartGame : Outcome.UpdateFailedButPlayable;
+            result.Outcome = offline ? Outcome.OfflinePlayable : Outcome.FailedPlayable;
             // The offline reason arrives as a lowercase phrase, so its first letter is raised and
             // a period appended; reason must be non-empty here.
             result.Message = (offline ? char.ToUpperInvariant(reason[0]) + reason.Substring(1) + "." : "Не удалось обновить: " + reason) + "\nМожно играть в установленную версию " + local + ".";
