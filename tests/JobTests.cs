@@ -230,35 +230,40 @@ namespace RalteVio.Launcher.Tests
                 env.Serve();
                 LauncherForm form = null;
                 bool playEnabled = false;
+                string shown = null;
                 Thread ui = new Thread(delegate()
                 {
-                    form = new LauncherForm(LaunchArgs.Parse(env.Args()));
-                    DateTime deadline = DateTime.UtcNow.AddSeconds(60);
-                    System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
-                    timer.Tick += delegate
+                    try
                     {
-                        Button play = Buttons(form).First(b => b.Text == "Играть");
-                        playEnabled = play.Enabled;
-                        if (playEnabled || DateTime.UtcNow > deadline) { timer.Stop(); form.Close(); }
-                    };
-                    timer.Start();
-                    Application.Run(form);
+                        form = new LauncherForm(LaunchArgs.Parse(env.Args()));
+                        DateTime deadline = DateTime.UtcNow.AddSeconds(60);
+                        System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
+                        timer.Tick += delegate
+                        {
+                            playEnabled = All<Button>(form).First(b => b.Text == "Играть").Enabled;
+                            shown = string.Join(" | ", All<Label>(form).Select(l => l.Text));
+                            if (playEnabled || DateTime.UtcNow > deadline) { timer.Stop(); form.Close(); }
+                        };
+                        timer.Start();
+                        Application.Run(form);
+                    }
+                    catch (Exception ex) { shown = ex.ToString(); }
                 });
                 ui.SetApartmentState(ApartmentState.STA);
                 ui.Start();
                 Assert.True(ui.Join(90000));
-                Assert.True(playEnabled);
+                Assert.True(playEnabled, shown);
                 Assert.Equal(0, form.ExitCode);
                 Assert.Equal("1.0.0", new LocalState(env.GameDir).ReadVersion());
             }
         }
 
-        private static IEnumerable<Button> Buttons(Control parent)
+        private static IEnumerable<T> All<T>(Control parent) where T : Control
         {
             foreach (Control c in parent.Controls)
             {
-                if (c is Button) yield return (Button)c;
-                foreach (Button b in Buttons(c)) yield return b;
+                if (c is T) yield return (T)c;
+                foreach (T inner in All<T>(c)) yield return inner;
             }
         }
     }
