@@ -71,7 +71,7 @@ namespace RalteVio.Launcher.Tests
             if (server == null) return;
             server.Kill();
             server.WaitForExit();
-            serverLog.Join(3000);
+            serverLog.Join();
             server = null;
         }
 
@@ -109,7 +109,7 @@ namespace RalteVio.Launcher.Tests
                 Thread reader = Pump(p.StandardOutput, output);
                 Pump(p.StandardError, new StringBuilder());
                 p.WaitForExit();
-                for (int seen = -1; !reader.Join(200) && seen != output.Length; ) lock (output) seen = output.Length;
+                for (int seen = -1; reader.IsAlive && seen != output.Length; Thread.Sleep(200)) lock (output) seen = output.Length;
                 lock (output) return new KeyValuePair<int, string>(p.ExitCode, output.ToString());
             }
         }

@@ -251,7 +251,9 @@ namespace RalteVio.Launcher.Tests
                 });
                 ui.SetApartmentState(ApartmentState.STA);
                 ui.Start();
-                Assert.True(ui.Join(90000));
+                // A timed Join can return early under Mono, so it is waited for in steps.
+                for (DateTime end = DateTime.UtcNow.AddSeconds(90); !ui.Join(500) && DateTime.UtcNow < end; ) { }
+                Assert.False(ui.IsAlive);
                 Assert.True(playEnabled, shown);
                 Assert.Equal(0, form.ExitCode);
                 Assert.Equal("1.0.0", new LocalState(env.GameDir).ReadVersion());
