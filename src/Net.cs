@@ -161,7 +161,8 @@ namespace RalteVio.Launcher
             }
             catch (WebException ex)
             {
-                throw new UpdateException(Describe(ex), ex);
+                // The error response is closed once described, so its connection is released.
+                using (ex.Response) throw new UpdateException(Describe(ex), ex);
             }
             catch (IOException ex)
             {
@@ -304,11 +305,16 @@ namespace RalteVio.Launcher
             }
             catch (WebException ex)
             {
-                HttpWebResponse resp = ex.Response as HttpWebResponse;
-                // HTTP status errors keep their code, so callers can tell a 404 from a network
-                // failure.
-                if (resp != null) throw new HttpStatusException(Describe(ex), (int)resp.StatusCode, ex);
-                throw new UpdateException(Describe(ex), ex);
+                // The error response is closed once its status is read, so its connection is
+                // released.
+                using (ex.Response)
+                {
+                    HttpWebResponse resp = ex.Response as HttpWebResponse;
+                    // HTTP status errors keep their code, so callers can tell a 404 from a network
+                    // failure.
+                    if (resp != null) throw new HttpStatusException(Describe(ex), (int)resp.StatusCode, ex);
+                    throw new UpdateException(Describe(ex), ex);
+                }
             }
             catch (IOException ex)
             {

@@ -112,8 +112,9 @@ namespace RalteVio.Launcher
                 " local=" + (r.LocalVersion ?? "-") + " remote=" + (r.RemoteVersion ?? "-") +
                 " downloaded_files=" + r.DownloadedFiles + " downloaded_bytes=" + r.DownloadedBytes +
                 " deleted=" + r.DeletedFiles + " whats_new=" + LauncherInfo.WhatsNewUrl(r.RemoteVersion ?? r.LocalVersion));
-            // Newlines in the message are replaced so LAUNCHER_MESSAGE stays on one line.
-            Console.Out.WriteLine("LAUNCHER_MESSAGE " + (r.Message ?? string.Empty).Replace("\n", " | "));
+            // Line breaks in the message (LF, CRLF or CR) are replaced so LAUNCHER_MESSAGE stays on
+            // one line.
+            Console.Out.WriteLine("LAUNCHER_MESSAGE " + (r.Message ?? string.Empty).Replace("\r\n", "\n").Replace('\r', '\n').Replace("\n", " | "));
             if (r.Outcome == Outcome.RestartLauncher)
             {
                 // If the swap script will start the launcher itself, no second copy is started

@@ -49,7 +49,7 @@ namespace RalteVio.Launcher
             sb.AppendLine("setlocal");
             sb.AppendLine("set tries=0");
             sb.AppendLine(":retry");
-            sb.AppendLine("move /y \"" + newExe + "\" \"" + selfPath + "\" >nul 2>&1");
+            sb.AppendLine("move /y \"" + newExe.Replace("%", "%%") + "\" \"" + selfPath.Replace("%", "%%") + "\" >nul 2>&1");
             sb.AppendLine("if not errorlevel 1 goto ok");
             sb.AppendLine("set /a tries+=1");
             // The script retries the move for up to 60 attempts about a second apart (ping -n 2),
@@ -58,7 +58,7 @@ namespace RalteVio.Launcher
             sb.AppendLine("ping -n 2 127.0.0.1 >nul");
             sb.AppendLine("goto retry");
             sb.AppendLine(":ok");
-            sb.AppendLine("start \"\" \"" + selfPath + "\" " + EscapeForCmd(RestartArgs + " --after-self-update"));
+            sb.AppendLine("start \"\" \"" + selfPath.Replace("%", "%%") + "\" " + EscapeForCmd(RestartArgs + " --after-self-update"));
             sb.AppendLine(":end");
             // The script deletes itself when done, whether or not the move succeeded.
             sb.AppendLine("del \"%~f0\"");
@@ -75,11 +75,15 @@ namespace RalteVio.Launcher
         private static string EscapeForCmd(string s)
         {
             StringBuilder sb = new StringBuilder();
+            bool quoted = false;
             foreach (char c in s ?? string.Empty)
             {
-                // Escapes cmd metacharacters with ^ so arguments are not read as redirects or
-                // variables.
-                if (c == '^' || c == '&' || c == '|' || c == '<' || c == '>' || c == '%') sb.Append('^');
+                // A batch file expands % even inside quotes, so it is doubled everywhere. Outside
+                // quotes the other cmd metacharacters get ^ so they are not read as redirects;
+                // inside quotes cmd would keep the ^ literally.
+                if (c == '"') quoted = !quoted;
+                if (c == '%') sb.Append('%');
+                else if (!quoted && (c == '^' || c == '&' || c == '|' || c == '<' || c == '>')) sb.Append('^');
                 sb.Append(c);
             }
             return sb.ToString();

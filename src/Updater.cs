@@ -752,14 +752,16 @@ namespace RalteVio.Launcher
             {
                 try
                 {
-                    Process process = Process.GetProcessById(opts.WaitPid);
-                    ui.Status("Ждём, пока игра закроется…");
-                    Log.Info("waiting for pid " + opts.WaitPid);
-                    // A process still running after 60 s is only logged; the GameRunning loop
-                    // below decides whether to give up.
-                    if (!process.WaitForExit(60000))
+                    using (Process process = Process.GetProcessById(opts.WaitPid))
                     {
-                        Log.Warn("pid " + opts.WaitPid + " still running");
+                        ui.Status("Ждём, пока игра закроется…");
+                        Log.Info("waiting for pid " + opts.WaitPid);
+                        // A process still running after 60 s is only logged; the GameRunning loop
+                        // below decides whether to give up.
+                        if (!process.WaitForExit(60000))
+                        {
+                            Log.Warn("pid " + opts.WaitPid + " still running");
+                        }
                     }
                 }
                 catch (ArgumentException)
