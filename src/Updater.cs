@@ -59,7 +59,7 @@ namespace RalteVio.Launcher
                 CleanupLeftovers();
 
                 result.LocalVersion = state.ReadVersion();
-                Log.Info("game dir=" + opts.GameDir + " local=" + (result.LocalVersion ?? "-") + " launcher=1.2.0");
+                Log.Info("game dir=" + opts.GameDir + " local=" + (result.LocalVersion ?? "-") + " launcher=" + LauncherInfo.Version);
 
                 ui.Status("Проверяем обновления…");
                 ui.Detail(string.Empty);
@@ -78,10 +78,10 @@ namespace RalteVio.Launcher
                 result.InstallerUrl = latest.Installer;
                 Log.Info("latest=" + latest.Version + " manifest=" + latest.Manifest + " min_launcher=" + (latest.MinLauncher ?? "-"));
 
-                // The running launcher's own version is the literal 1.2.0, so a launcher older
+                // The running launcher's own version is LauncherInfo.Version, so a launcher older
                 // than min_launcher must replace itself before any game file is touched, since the
                 // manifest may assume a newer launcher.
-                if (SemVer.IsValid(latest.MinLauncher) && SemVer.Compare("1.2.0", latest.MinLauncher) < 0)
+                if (SemVer.IsValid(latest.MinLauncher) && SemVer.Compare(LauncherInfo.Version, latest.MinLauncher) < 0)
                 {
                     // The AfterSelfUpdate flag means this process was started by a self-update;
                     // trying again here would restart the launcher in a loop, so the run stops as
@@ -375,7 +375,7 @@ namespace RalteVio.Launcher
             if (keepNewerLauncher && plan.Changed.RemoveAll(delegate(ManifestEntry e) { return IsLauncherPath(e.Path) && File.Exists(Manifest.ToLocal(opts.GameDir, e.Path)); }) > 0)
             {
                 // манифест старее запущенного лаунчера: установленный лаунчер не заменяем более старым
-                Log.Warn("manifest has an older launcher than 1.2.0 — keeping the installed one");
+                Log.Warn("manifest has an older launcher than " + LauncherInfo.Version + " — keeping the installed one");
             }
 
             foreach (ManifestEntry entry in plan.Changed)
@@ -1159,13 +1159,13 @@ namespace RalteVio.Launcher
         /// <summary>В latest.json лаунчер старше запущенного: установленный лаунчер не заменяем более старым.</summary>
         private static bool IsLauncherDowngrade(LatestInfo latest)
         {
-            return SemVer.IsValid(latest.LauncherVersion) && SemVer.Compare(latest.LauncherVersion, "1.2.0") < 0;
+            return SemVer.IsValid(latest.LauncherVersion) && SemVer.Compare(latest.LauncherVersion, LauncherInfo.Version) < 0;
         }
 
         /// <summary>Лаунчер устарел (latest.json → min_launcher): скачать новый exe, подменить себя и перезапуститься.</summary>
         private UpdateResult SelfUpdate(UpdateResult result, LatestInfo latest)
         {
-            Log.Info("self-update: launcher 1.2.0 < min " + latest.MinLauncher);
+            Log.Info("self-update: launcher " + LauncherInfo.Version + " < min " + latest.MinLauncher);
             ui.Status("Обновляем лаунчер…");
             Manifest manifest = FetchManifest(latest);
             ManifestEntry entry = manifest.Find("RalteVioLauncher.exe");
