@@ -10,7 +10,7 @@ namespace RalteVio.Launcher
     /// <summary>
     /// Объект JSON, поля которого пишутся в порядке добавления (журнал, installed.json).
     /// </summary>
-    public sealed class SortedDictionaryOrdered : List<KeyValuePair<string, object>>
+    public sealed class OrderedJsonObject : List<KeyValuePair<string, object>>
     {
         public void Add(string key, object value)
         {

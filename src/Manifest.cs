@@ -56,7 +56,7 @@ namespace RalteVio.Launcher
             List<object> files = new List<object>();
             foreach (ManifestEntry e in Files)
             {
-                SortedDictionaryOrdered o = new SortedDictionaryOrdered();
+                OrderedJsonObject o = new OrderedJsonObject();
                 o.Add("path", e.Path);
                 o.Add("size", e.Size);
                 o.Add("sha256", e.Sha256);
@@ -64,7 +64,7 @@ namespace RalteVio.Launcher
                 if (e.MTime != 0) o.Add("mtime", e.MTime);
                 files.Add(o);
             }
-            SortedDictionaryOrdered root = new SortedDictionaryOrdered();
+            OrderedJsonObject root = new OrderedJsonObject();
             root.Add("version", Version);
             root.Add("exe", Exe);
             if (FilesUrl != null) root.Add("files_url", FilesUrl);

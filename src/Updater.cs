@@ -961,7 +961,7 @@ namespace RalteVio.Launcher
             List<object> list = new List<object>();
             foreach (Op op in ops)
             {
-                SortedDictionaryOrdered o = new SortedDictionaryOrdered();
+                OrderedJsonObject o = new OrderedJsonObject();
                 o.Add("path", op.Path);
                 o.Add("kind", op.Kind);
                 if (op.Sha != null)
@@ -970,7 +970,7 @@ namespace RalteVio.Launcher
                 }
                 list.Add(o);
             }
-            SortedDictionaryOrdered root = new SortedDictionaryOrdered();
+            OrderedJsonObject root = new OrderedJsonObject();
             root.Add("to", version);
             root.Add("backup", backupRoot);
             root.Add("ops", list);
