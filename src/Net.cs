@@ -218,13 +218,13 @@ namespace RalteVio.Launcher
                 {
                     if (offset > 0)
                     {
-                        HttpWebResponse rr = webEx.Response as HttpWebResponse;
+                        HttpWebResponse errorResponse = webEx.Response as HttpWebResponse;
                         // A 416 reply to a Range request means the offset no longer fits the file,
                         // so the partial file is deleted and the download is retried from zero.
                         // That retry sends no Range header, so it does not loop.
-                        if (rr != null && rr.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable)
+                        if (errorResponse != null && errorResponse.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable)
                         {
-                            rr.Close();
+                            errorResponse.Close();
                             Log.Warn("range not satisfiable for " + uri + " — restarting file");
                             TryDeleteFile(destPath);
                             return DownloadFile(uri, destPath, expectedSize, progress, cancel, resumed);

@@ -19,7 +19,7 @@ namespace RalteVio.Launcher
         private volatile bool canceled;
         private bool brokenInstall;
         private bool keepNewerLauncher;
-        private long lastUiTicks;
+        private long lastUiMs;
         private const string OpAdd = "add";
         private const string OpReplace = "replace";
         private const string OpDelete = "delete";
@@ -521,10 +521,10 @@ namespace RalteVio.Launcher
                     // A .part file is left in place after a network error, so the next attempt can
                     // resume from where it stopped.
                     string target = usingGz ? staged + ".gz.part" : staged + ".part";
-                    Uri start = usingGz ? new Uri(baseUri, sha + ".gz") : new Uri(baseUri, sha);
+                    Uri source = usingGz ? new Uri(baseUri, sha + ".gz") : new Uri(baseUri, sha);
                     try
                     {
-                        string result2 = Net.DownloadFile(start, target, expected, delegate(long n)
+                        string gotSha = Net.DownloadFile(source, target, expected, delegate(long n)
                         {
                             fileDone += n;
                             sessionBytes += n;
@@ -539,11 +539,11 @@ namespace RalteVio.Launcher
                         {
                             // The download's own hash is of the .gz; the check below needs the
                             // hash of the unpacked content, so Unpack's result replaces it.
-                            result2 = Unpack(target, staged + ".tmp", rawSize);
+                            gotSha = Unpack(target, staged + ".tmp", rawSize);
                         }
-                        if (result2 != sha)
+                        if (gotSha != sha)
                         {
-                            Log.Warn("sha mismatch " + plan.Names[sha] + (usingGz ? " (gz)" : string.Empty) + ": expected " + sha + " got " + result2);
+                            Log.Warn("sha mismatch " + plan.Names[sha] + (usingGz ? " (gz)" : string.Empty) + ": expected " + sha + " got " + gotSha);
                             throw new BadDataException("файл пришёл повреждённым (контрольная сумма не совпала)");
                         }
                         if (usingGz)
@@ -690,37 +690,37 @@ namespace RalteVio.Launcher
 
         private void ReportDownload(long done, long total, long sessionBytes, Stopwatch watch)
         {
-            long ticks = watch.ElapsedMilliseconds;
+            long elapsedMs = watch.ElapsedMilliseconds;
             // Throttled to about every 150 ms, but the final call where done reaches total always
             // passes so the bar ends at 100%.
-            if (ticks - lastUiTicks < 150 && done < total)
+            if (elapsedMs - lastUiMs < 150 && done < total)
             {
                 return;  // не дёргать потоки окна чаще ~7 раз в секунду
             }
-            lastUiTicks = ticks;
-            speedSamples.Enqueue(new KeyValuePair<long, long>(ticks, sessionBytes));
+            lastUiMs = elapsedMs;
+            speedSamples.Enqueue(new KeyValuePair<long, long>(elapsedMs, sessionBytes));
             // Keeps roughly a 6 s window for the speed, yet always at least two samples so there
             // is a span to measure across.
-            while (speedSamples.Count > 2 && ticks - speedSamples.Peek().Key > 6000)
+            while (speedSamples.Count > 2 && elapsedMs - speedSamples.Peek().Key > 6000)
             {
                 speedSamples.Dequeue();
             }
             KeyValuePair<long, long> first = speedSamples.Peek();
-            double seconds = (ticks - first.Key) / 1000.0;
+            double seconds = (elapsedMs - first.Key) / 1000.0;
             double speed = seconds >= 1 ? (sessionBytes - first.Value) / seconds : 0;
             // With no usable window, falls back to the average over the whole session once more
             // than a second has passed.
-            if (speed <= 0 && ticks > 1000)
+            if (speed <= 0 && elapsedMs > 1000)
             {
-                speed = sessionBytes / (ticks / 1000.0);   // одна длинная выборка: среднее за всё время
+                speed = sessionBytes / (elapsedMs / 1000.0);   // одна длинная выборка: среднее за всё время
             }
             ui.Progress(total > 0 ? (double)done / total : 1);
             // ETA is shown only above 1 KB/s, since a near-zero speed would give an absurd
             // remaining time.
             double eta = speed > 1024 ? (total - done) / speed : -1;
-            ui.Transfer(done, total, speed > 1024 && ticks > 1000 ? speed : 0, ticks > 1000 ? eta : -1);
+            ui.Transfer(done, total, speed > 1024 && elapsedMs > 1000 ? speed : 0, elapsedMs > 1000 ? eta : -1);
             string detail = Fs.FormatMb(done) + " из " + Fs.FormatMb(total);
-            if (speed > 1024 && ticks > 1000)
+            if (speed > 1024 && elapsedMs > 1000)
             {
                 detail += " · " + Fs.FormatMb((long)speed) + "/с";
                 if (eta >= 1)
@@ -1128,8 +1128,8 @@ namespace RalteVio.Launcher
                 // Both paths end with a separator before comparing, so a sibling like backup2 is
                 // not taken to be inside backup.
                 string full = Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-                string base2 = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-                return full.StartsWith(base2, StringComparison.OrdinalIgnoreCase);
+                string rootPrefix = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                return full.StartsWith(rootPrefix, StringComparison.OrdinalIgnoreCase);
             }
             catch (Exception)
             {
