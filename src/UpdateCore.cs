@@ -1,9 +1,4 @@
 using System;
-using System.IO.Compression;
-using System.Net.Security;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Windows.Forms;
 
 namespace RalteVio.Launcher
 {

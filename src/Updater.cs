@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
+using System.IO.Compression;
 using System.Security.Cryptography;
 
 namespace RalteVio.Launcher
@@ -624,7 +626,7 @@ namespace RalteVio.Launcher
             try
             {
                 using (FileStream reader = new FileStream(gzPath, FileMode.Open, FileAccess.Read, FileShare.Read, 64 * 1024))
-                using (System.IO.Compression.GZipStream gz = new System.IO.Compression.GZipStream(reader, System.IO.Compression.CompressionMode.Decompress))
+                using (GZipStream gz = new GZipStream(reader, CompressionMode.Decompress))
                 using (FileStream writer = new FileStream(dest, FileMode.Create, FileAccess.Write, FileShare.None, 64 * 1024))
                 using (SHA256 sha = Hashing.Create())
                 {
@@ -817,7 +819,7 @@ namespace RalteVio.Launcher
 
                 // Each apply gets its own backup folder named by UTC ticks, which the journal
                 // records.
-                string backupRoot = Path.Combine(state.BackupDir, DateTime.UtcNow.Ticks.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                string backupRoot = Path.Combine(state.BackupDir, DateTime.UtcNow.Ticks.ToString(CultureInfo.InvariantCulture));
                 // The journal is written atomically before any file moves, so a crash at any point
                 // leaves enough to roll back on the next start.
                 WriteJournal(manifest.Version, backupRoot, ops);
