@@ -476,11 +476,7 @@ namespace RalteVio.Launcher
             int index = 0;
             Stopwatch watch = Stopwatch.StartNew();
             long sessionBytes = 0;
-            string phase = (opts.Repair ? "Восстанавливаем файлы" : (result.LocalVersion == null ? "Скачиваем игру " : "Скачиваем обновление ") + manifest.Version);
-            if (opts.Repair)
-            {
-                phase = phase + " " + manifest.Version;
-            }
+            string phase = (opts.Repair ? "Восстанавливаем файлы " : (result.LocalVersion == null ? "Скачиваем игру " : "Скачиваем обновление ")) + manifest.Version;
             foreach (KeyValuePair<string, long> item in plan.Downloads)
             {
                 index++;
